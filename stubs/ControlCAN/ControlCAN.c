@@ -89,10 +89,7 @@ uint32_t VCI_CloseDevice(uint32_t type, uint32_t index)
     pthread_mutex_lock(&lock);
     Device *d = find(type, index);
     int ok = d && d->open;
-    if (ok) {
-        d->open = 0;
-        memset(d->queues, 0, sizeof d->queues);
-    }
+    if (ok) d->open = 0;
     pthread_mutex_unlock(&lock);
     return ok;
 }
