@@ -46,6 +46,20 @@ internal sealed class BridgeProcess : IDisposable
         throw new XunitException($"no \"{type}\" line within {Timeout}");
     }
 
+    /// <summary>Reads lines until one of each given type has come, in any order, skipping the others.</summary>
+    public Dictionary<string, JsonElement> ExpectAll(params string[] types)
+    {
+        var found = new Dictionary<string, JsonElement>();
+        while (found.Count < types.Length && _lines.TryTake(out var line, Timeout))
+        {
+            var element = JsonDocument.Parse(line).RootElement;
+            var type = element.GetProperty("type").GetString()!;
+            if (types.Contains(type)) found.TryAdd(type, element);
+        }
+        if (found.Count < types.Length) throw new XunitException($"no {string.Join(", ", types.Except(found.Keys))} line within {Timeout}");
+        return found;
+    }
+
     /// <summary>Every line that comes within the given time.</summary>
     public List<JsonElement> ReadFor(TimeSpan time)
     {

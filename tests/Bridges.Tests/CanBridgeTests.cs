@@ -86,8 +86,10 @@ public class CanBridgeTests
     {
         using var can = Start();
         can.Send(Connect, """{"type":"tx","seq":3,"id":291,"data":[1,2,3]}""");
-        Assert.Equal("CAN 0x123 · 3 字节", can.Expect("log").GetProperty("message").GetString());
-        var frame = can.Expect("frame");
+        // The receive loop writes the echoed frame on its own thread, so it may come before the log line.
+        var lines = can.ExpectAll("log", "frame");
+        Assert.Equal("CAN 0x123 · 3 字节", lines["log"].GetProperty("message").GetString());
+        var frame = lines["frame"];
         Assert.Equal(291, frame.GetProperty("id").GetInt32());
         Assert.Equal([1, 2, 3], Data(frame));
     }
@@ -97,8 +99,9 @@ public class CanBridgeTests
     {
         using var can = Start();
         can.Send(Connect, """{"type":"tx","seq":3,"id":5,"data":[1,2,3,4,5,6,7,256,9,10]}""");
-        Assert.Equal("CAN 0x5 · 8 字节", can.Expect("log").GetProperty("message").GetString());
-        Assert.Equal([1, 2, 3, 4, 5, 6, 7, 0], Data(can.Expect("frame")));
+        var lines = can.ExpectAll("log", "frame");
+        Assert.Equal("CAN 0x5 · 8 字节", lines["log"].GetProperty("message").GetString());
+        Assert.Equal([1, 2, 3, 4, 5, 6, 7, 0], Data(lines["frame"]));
     }
 
     [Fact]
